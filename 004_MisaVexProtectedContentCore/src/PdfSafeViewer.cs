@@ -9,7 +9,7 @@ public sealed record PdfVerifyRequest(PdfKeyContext Context, string KeyEnvelopeB
 
 public sealed record VerifiedPdfFile(Guid ContentId, Guid ReleaseId, long PlaintextBytes, long CiphertextBytes, string CiphertextSha256);
 
-public sealed record PdfIssueRequest(PdfKeyContext Context, string KeyEnvelopeBase64, string DevicePublicKeyPem, Guid SessionId, string CiphertextSha256, long PlaintextBytes, DateTimeOffset ExpiresAt, PdfRights Rights, string Watermark, [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] PdfWindowsPolicy? SafePolicy = null);
+public sealed record PdfIssueRequest(PdfKeyContext Context, string KeyEnvelopeBase64, string DevicePublicKeyPem, Guid SessionId, string CiphertextSha256, long PlaintextBytes, DateTimeOffset ExpiresAt, PdfRights Rights, string Watermark, [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] WindowsPlaybackRules? SafePolicy = null);
 
 /// <summary>
 /// Unknown JSON members are rejected when a policy is read back from a token.

@@ -98,7 +98,8 @@ public sealed record WindowsExecutableMetadata(
     {
         public string Key => key;
         public ReadOnlySpan<byte> Value { get; } = value;
-        public BlockReader Children { get; } = new(children);
+        private readonly ReadOnlySpan<byte> children = children;
+        public BlockReader Children => new(this.children);
         public int Length => length;
     }
 
