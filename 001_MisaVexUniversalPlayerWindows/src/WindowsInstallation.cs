@@ -77,6 +77,15 @@ public static class WindowsInstallation
 		return Sign("MISAVEX-PHP-LOCAL/1\n" + challenge);
 	}
 
+	public static string SignPhpWatchChallenge(string challenge, string launchCode)
+	{
+		if (challenge.Length != 64 || !challenge.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f'))
+			throw new ArgumentException("Invalid browser challenge.");
+		if (launchCode.Length != 64 || !launchCode.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f'))
+			throw new ArgumentException("Invalid launch code.");
+		return Sign("MISAVEX-PHP-WATCH/1\n" + challenge + "\n" + launchCode);
+	}
+
 	internal static string? LicenseProof(string token, byte[] challenge)
 	{
 		var parts = token.Split('.');
