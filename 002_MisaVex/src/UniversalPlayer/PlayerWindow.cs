@@ -258,7 +258,7 @@ sealed class PlayerWindow : Form
         if (PlayerUpdates.InstalledRendererVersion() is not { } rendererVersion ||
             rendererVersion < PlayerUpdates.CurrentRenderer)
         {
-            var setupCode = await PlayerUpdates.TryInstallVersionedRendererAsync(ct, required: true);
+            var setupCode = await PlayerUpdates.TryInstallVersionedRendererAsync(ct, openingTitle: true);
             // The installed version is read again after setup, because the setup result code alone
             // does not confirm the renderer is current.
             if (PlayerUpdates.InstalledRendererVersion() is not { } repairedVersion ||
