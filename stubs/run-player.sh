@@ -5,8 +5,8 @@
 # the renderer stand-in package, publishes the player with the Windows deployment stand-in, places
 # MisaVex.PlayReadyRenderer.msix and safety-signing-public.pem beside it and runs it under Wine (on
 # $DISPLAY, else under xvfb-run). With --update it also marks the build as an installation and
-# publishes a newer build for the stand-in update feed. The service it started stops when the
-# player exits.
+# publishes a newer build for the stand-in update feed. A service it started stops when the
+# player exits; one that was already running (bash stubs/start-service.sh --background) is kept.
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 state="$repo/.stand-ins"
@@ -22,6 +22,7 @@ command -v xvfb-run >/dev/null || missing+=(xvfb)
 command -v xauth >/dev/null || missing+=(xauth)
 command -v openssl >/dev/null || missing+=(openssl)
 command -v curl >/dev/null || missing+=(curl)
+fc-list 2>/dev/null | grep -q "DejaVu Sans" || missing+=(fonts-dejavu-core fontconfig)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" ca-certificates >/dev/null
@@ -53,21 +54,24 @@ if $update; then
   service_args+=(--player-payload "$state/player-next" --player-installed "$state/player")
 fi
 
+running=$(cat "$state/service.pid" 2>/dev/null || true)
 bash "$repo/stubs/start-service.sh" --background "${service_args[@]}"
 service_pid=$(cat "$state/service.pid")
-trap 'kill "$service_pid" 2>/dev/null || true' EXIT
+if [ "$service_pid" != "$running" ]; then trap 'kill "$service_pid" 2>/dev/null || true' EXIT; fi
 cp "$state/safety-signing-public.pem" "$state/player/"
 
 export WINEPREFIX="$state/wine" WINEDEBUG="${WINEDEBUG:--all}"
 [ -d "$WINEPREFIX" ] || "$wine" wineboot -i >/dev/null 2>&1 || true
+# Wine has no Segoe UI, the player's font: DejaVu Sans stands in for it.
+"$wine" reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "Segoe UI" /d "DejaVu Sans" /f >/dev/null 2>&1
 cd "$state/player"
+# Processes the player starts (a staged build, a helper) are waited for before the display and the
+# service go away.
+wineserver=$(dirname "$wine")/wineserver; [ -x "$wineserver" ] || wineserver=wineserver
+run=(bash -c '"$0" MisaVex.UniversalPlayer.exe "$@"; status=$?; "'"$wineserver"'" -w; exit $status' "$wine" "$@")
 status=0
-if [ -n "${DISPLAY:-}" ]; then
-  "$wine" MisaVex.UniversalPlayer.exe "$@" || status=$?
-else
-  xvfb-run -a -s "-screen 0 1280x800x24" "$wine" MisaVex.UniversalPlayer.exe "$@" || status=$?
+if [ -n "${DISPLAY:-}" ]; then "${run[@]}" || status=$?
+else xvfb-run -a -s "-screen 0 1280x800x24" "${run[@]}" || status=$?
 fi
-# Wait for processes the player started (a staged build, a helper) before the service stops.
-"$(dirname "$wine")/wineserver" -w 2>/dev/null || wineserver -w 2>/dev/null || true
 echo "player exited with $status"
 exit "$status"

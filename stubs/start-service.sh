@@ -4,7 +4,7 @@
 # store, maps the names to 127.0.0.1 in /etc/hosts, then runs the service in the foreground.
 # Extra arguments go to the service (for example --rules FILE, --player-payload DIR).
 # With --background it runs in the background, writes its pid to .stand-ins/service.pid and
-# returns once it answers.
+# returns once it answers; one already running with the same arguments is kept.
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 state="$repo/.stand-ins"
@@ -40,7 +40,12 @@ dotnet build "$repo/stubs/PlayerService" -c Release -v q -nologo >/dev/null
 run=(dotnet "$repo/stubs/PlayerService/bin/Release/net10.0/PlayerService.dll" --certificate "$state/service.pem" --key "$state/service-key.pem"
   --state "$state" --update-key "$repo/stubs/keys/update-signing-private.pem" "$@")
 if ! $background; then exec "${run[@]}"; fi
-if [ -f "$state/service.pid" ] && kill -0 "$(cat "$state/service.pid")" 2>/dev/null; then kill "$(cat "$state/service.pid")"; sleep 1; fi
+# A service already running with the same arguments is kept, with its launches and sessions.
+if [ -f "$state/service.pid" ] && kill -0 "$(cat "$state/service.pid")" 2>/dev/null; then
+  if [ "$(cat "$state/service.args" 2>/dev/null)" = "$*" ]; then echo "stand-in player service already running (pid $(cat "$state/service.pid"))"; exit 0; fi
+  kill "$(cat "$state/service.pid")"; sleep 1
+fi
+printf '%s' "$*" > "$state/service.args"
 "${run[@]}" > "$state/service.log" 2>&1 &
 echo $! > "$state/service.pid"
 for _ in $(seq 1 240); do
