@@ -134,9 +134,9 @@ public sealed class WindowsUniversalPlayer : IAsyncDisposable
                 switch (root.GetProperty("type").GetString())
                 {
                     case "license":
-                        _ = Task.Run(() => License(
-                            Convert.FromBase64String(root.GetProperty("challenge").GetString()!),
-                            root.TryGetProperty("soapAction", out var soap) ? soap.GetString() : null, ct));
+                        var challenge = Convert.FromBase64String(root.GetProperty("challenge").GetString()!);
+                        var soapAction = root.TryGetProperty("soapAction", out var soap) ? soap.GetString() : null;
+                        _ = Task.Run(() => License(challenge, soapAction, ct));
                         break;
                     case "video":
                         VideoSize = new Size(root.GetProperty("width").GetInt32(), root.GetProperty("height").GetInt32());

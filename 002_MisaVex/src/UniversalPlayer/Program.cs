@@ -54,7 +54,7 @@ static class Program {
             if (args is { Length: 1 }) {
                 var url = args[0];
                 using PlayerWindow window = new(url, diagnostics);
-                using var context = new ApplicationContext();
+                using var context = new ApplicationContext(window);
                 // The window runs under an ApplicationContext, so closing it ends the message
                 // loop.
                 window.FormClosed += (_, _) => { context.ExitThread(); };
