@@ -7,6 +7,11 @@
 # $DISPLAY, else under xvfb-run). With --update it also marks the build as an installation and
 # publishes a newer build for the stand-in update feed. A service it started stops when the
 # player exits; one that was already running (bash stubs/start-service.sh --background) is kept.
+#
+# Wine before 9 (Debian 12 has 8.0) has no RSA key properties in its bcrypt, which .NET needs for
+# every RSA key; there Wine comes from Debian 13 in a root made with debootstrap
+# (MISAVEX_WINE_ROOT, default /var/tmp/misavex-wine-root), and the player runs in it with this
+# checkout, /tmp and the display bound in.
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 state="$repo/.stand-ins"
@@ -15,19 +20,25 @@ if [ "${1:-}" = "--update" ]; then update=true; shift; fi
 case "$(uname -m)" in aarch64|arm64) rid=win-arm64 ;; *) rid=win-x64 ;; esac
 mkdir -p "$state"
 
+needed=(xvfb:xvfb-run xauth:xauth openssl:openssl curl:curl)
+[ -n "$(apt-cache policy wine64 2>/dev/null)" ] || apt-get update -qq
+candidate=$(apt-cache policy wine64 2>/dev/null | awk '/Candidate:/ {print $2}')
+if [ "${candidate%%.*}" -ge 9 ] 2>/dev/null; then root=""; needed+=(wine:wine wine64:/usr/lib/wine/wine64)
+else root=${MISAVEX_WINE_ROOT:-/var/tmp/misavex-wine-root}; needed+=(debootstrap:debootstrap)
+fi
 missing=()
-command -v wine >/dev/null || missing+=(wine)
-[ -x /usr/lib/wine/wine64 ] || command -v wine64 >/dev/null || [ "$rid" = win-arm64 ] || missing+=(wine64)
-command -v xvfb-run >/dev/null || missing+=(xvfb)
-command -v xauth >/dev/null || missing+=(xauth)
-command -v openssl >/dev/null || missing+=(openssl)
-command -v curl >/dev/null || missing+=(curl)
+for pair in "${needed[@]}"; do command -v "${pair#*:}" >/dev/null || [ -x "${pair#*:}" ] || missing+=("${pair%%:*}"); done
 fc-list 2>/dev/null | grep -q "DejaVu Sans" || missing+=(fonts-dejavu-core fontconfig)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" ca-certificates >/dev/null
 fi
-if [ -x /usr/lib/wine/wine64 ]; then wine=/usr/lib/wine/wine64; else wine=$(command -v wine64 || command -v wine); fi
+if [ -n "$root" ] && [ ! -x "$root/usr/lib/wine/wine64" ]; then
+  echo "making a Debian 13 root with Wine in $root…"
+  [ -x "$root/usr/bin/apt-get" ] || debootstrap --variant=minbase trixie "$root" http://deb.debian.org/debian >/dev/null
+  cp /etc/resolv.conf "$root/etc/resolv.conf"
+  chroot "$root" bash -c 'apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends wine64 wine libwine ca-certificates fonts-dejavu-core fontconfig >/dev/null'
+fi
 
 renderer_version=$(sed -n 's:.*<MisavexRendererVersion>\(.*\)</MisavexRendererVersion>.*:\1:p' "$repo/002_MisaVex/MisaVex.UniversalPlayer.csproj")
 player_version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' "$repo/002_MisaVex/MisaVex.UniversalPlayer.csproj")
@@ -57,18 +68,39 @@ fi
 running=$(cat "$state/service.pid" 2>/dev/null || true)
 bash "$repo/stubs/start-service.sh" --background "${service_args[@]}"
 service_pid=$(cat "$state/service.pid")
-if [ "$service_pid" != "$running" ]; then trap 'kill "$service_pid" 2>/dev/null || true' EXIT; fi
+mounted=()
+cleanup() {
+  for point in "${mounted[@]}"; do umount "$point" 2>/dev/null || umount -l "$point" 2>/dev/null || true; done
+  if [ "$service_pid" != "$running" ]; then kill "$service_pid" 2>/dev/null || true; fi
+}
+trap cleanup EXIT
 cp "$state/safety-signing-public.pem" "$state/player/"
 
-export WINEPREFIX="$state/wine" WINEDEBUG="${WINEDEBUG:--all}"
-[ -d "$WINEPREFIX" ] || "$wine" wineboot -i >/dev/null 2>&1 || true
+run=()
+if [ -n "$root" ]; then
+  # The root sees this checkout, /tmp (the X socket and xvfb-run's authority) and the stand-in
+  # names and CA.
+  for point in proc dev "${repo#/}" tmp; do
+    mkdir -p "$root/$point"
+    if ! mountpoint -q "$root/$point"; then mount --bind "/$point" "$root/$point"; mounted=("$root/$point" "${mounted[@]}"); fi
+  done
+  touch "$root/etc/hosts"
+  grep "\.example" /etc/hosts | while read -r line; do grep -qxF "$line" "$root/etc/hosts" || echo "$line" >> "$root/etc/hosts"; done
+  if ! cmp -s "$state/ca.pem" "$root/usr/local/share/ca-certificates/misavex-stand-in-ca.crt"; then
+    mkdir -p "$root/usr/local/share/ca-certificates"
+    cp "$state/ca.pem" "$root/usr/local/share/ca-certificates/misavex-stand-in-ca.crt"
+    chroot "$root" update-ca-certificates >/dev/null 2>&1
+  fi
+  run=(chroot "$root" env HOME=/root)
+fi
+wine=/usr/lib/wine/wine64
+export WINEPREFIX="$state/wine-prefix" WINEDEBUG="${WINEDEBUG:--all}"
+if [ ! -d "$WINEPREFIX" ]; then "${run[@]}" "$wine" wineboot -i >/dev/null 2>&1 || true; fi
 # Wine has no Segoe UI, the player's font: DejaVu Sans stands in for it.
-"$wine" reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "Segoe UI" /d "DejaVu Sans" /f >/dev/null 2>&1
-cd "$state/player"
+"${run[@]}" "$wine" reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "Segoe UI" /d "DejaVu Sans" /f >/dev/null 2>&1
 # Processes the player starts (a staged build, a helper) are waited for before the display and the
 # service go away.
-wineserver=$(dirname "$wine")/wineserver; [ -x "$wineserver" ] || wineserver=wineserver
-run=(bash -c '"$0" MisaVex.UniversalPlayer.exe "$@"; status=$?; "'"$wineserver"'" -w; exit $status' "$wine" "$@")
+run+=(bash -c 'cd "$0" && /usr/lib/wine/wine64 MisaVex.UniversalPlayer.exe "$@"; status=$?; /usr/lib/wine/wineserver -w; exit $status' "$state/player" "$@")
 status=0
 if [ -n "${DISPLAY:-}" ]; then "${run[@]}" || status=$?
 else xvfb-run -a -s "-screen 0 1280x800x24" "${run[@]}" || status=$?
