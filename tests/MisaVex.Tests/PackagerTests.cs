@@ -142,16 +142,26 @@ public class PackagerTests
     /// <summary>
     /// A linux-x64 cli release whose misavex-packager prints its version, as a zip.
     /// </summary>
-    static byte[] ReleaseArchive(string version)
+    static (byte[] Archive, string InventorySha256) ReleaseArchive(string version)
     {
         var folder = Temp();
         File.WriteAllText(Path.Combine(folder, "misavex-packager"), $"#!/bin/sh\necho misavex-packager {version}\n");
         foreach (var tool in new[] { "ffmpeg", "ffprobe", "packager-linux-x64" }) File.WriteAllText(Path.Combine(folder, tool), "#!/bin/sh\n");
-        File.WriteAllText(Path.Combine(folder, "SHA256SUMS.txt"), string.Concat(Directory.GetFiles(folder).Order().Select(file =>
-            Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file))) + "  " + Path.GetFileName(file) + "\n")));
+        return ZipWithInventory(folder);
+    }
+
+    /// <summary>
+    /// Writes the folder's SHA256SUMS.txt, zips the folder and answers the zip and the inventory's
+    /// digest.
+    /// </summary>
+    internal static (byte[] Archive, string InventorySha256) ZipWithInventory(string folder)
+    {
+        var inventory = string.Concat(Directory.GetFiles(folder).Order().Select(file =>
+            Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file))) + "  " + Path.GetFileName(file) + "\n"));
+        File.WriteAllText(Path.Combine(folder, "SHA256SUMS.txt"), inventory);
         var zip = folder + ".zip";
         ZipFile.CreateFromDirectory(folder, zip);
-        return File.ReadAllBytes(zip);
+        return (File.ReadAllBytes(zip), Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(inventory))));
     }
 
     [Fact]
@@ -159,13 +169,8 @@ public class PackagerTests
     {
         var install = Temp();
         File.WriteAllText(Path.Combine(install, "packager-install.json"), """{"runtime":"linux-x64","flavor":"cli"}""");
-        var archive = ReleaseArchive("1.3.0");
-        var inventoryFolder = Temp();
-        ZipFile.ExtractToDirectory(new MemoryStream(archive), inventoryFolder);
-        var release = Release(Convert.ToHexStringLower(SHA256.HashData(archive)), archive.Length) with
-        {
-            InventorySha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(inventoryFolder, "SHA256SUMS.txt"))))
-        };
+        var (archive, inventory) = ReleaseArchive("1.3.0");
+        var release = Release(Convert.ToHexStringLower(SHA256.HashData(archive)), archive.Length) with { InventorySha256 = inventory };
         async Task<string?> Resolve(PackagerUpdatePolicy policy, byte[] body, string cache, string version = "1.2.0")
         {
             using var http = new HttpClient(new TestHttp(new()

@@ -51,12 +51,7 @@ public class PlayerTests
         File.Copy(typeof(PlayerUpdates).Assembly.Location, Path.Combine(folder, "MisaVex.UniversalPlayer.dll"));
         File.WriteAllText(Path.Combine(folder, "MisaVex.UniversalPlayer.exe"), "stand-in");
         File.WriteAllText(Path.Combine(folder, "MisaVex.PlayReadyRenderer.msix"), "package");
-        var inventory = string.Concat(Directory.GetFiles(folder).Order().Select(file =>
-            Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file))) + "  " + Path.GetFileName(file) + "\n"));
-        File.WriteAllText(Path.Combine(folder, "SHA256SUMS.txt"), inventory);
-        var zip = folder + ".zip";
-        ZipFile.CreateFromDirectory(folder, zip);
-        return (File.ReadAllBytes(zip), Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(inventory))));
+        return PackagerTests.ZipWithInventory(folder);
     }
 
     [Fact]
