@@ -35,7 +35,6 @@ public sealed class WindowsUniversalPlayer : IAsyncDisposable
     int stopped;
     long? activeAttempt;
     string? publisherSafetyStatus;
-    bool ended;
 
     public WindowsUniversalPlayer(WindowsPlaybackConfiguration configuration)
     {
@@ -151,14 +150,13 @@ public sealed class WindowsUniversalPlayer : IAsyncDisposable
                         Fail("renderer-error", code);
                         break;
                     case "ended":
-                        ended = true;
                         IsPlaying = false;
                         Stop("Playback ended");
                         break;
                 }
             }
             await process.WaitForExitAsync(ct);
-            if (ended) return;
+            // After "ended" playback has already stopped, so neither of these reports again.
             if (process.ExitCode == 0) Stop("PlayReady renderer closed");
             else Fail("renderer-crash", process.ExitCode);
         }

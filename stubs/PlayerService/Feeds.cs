@@ -33,10 +33,13 @@ static class Feeds
         app.MapGet("/packager/{name}", (string name) => Archive(folder, name)).RequireHost("release-cdn.example");
     }
 
-    static IResult Archive(string folder, string name) =>
-        name.EndsWith(".zip", StringComparison.Ordinal) || name.EndsWith(".tar.gz", StringComparison.Ordinal)
-            ? File.Exists(Path.Combine(folder, Path.GetFileName(name))) ? Results.File(Path.Combine(folder, Path.GetFileName(name)), "application/octet-stream") : Results.NotFound()
+    static IResult Archive(string folder, string name)
+    {
+        var path = Path.Combine(folder, Path.GetFileName(name));
+        return (name.EndsWith(".zip", StringComparison.Ordinal) || name.EndsWith(".tar.gz", StringComparison.Ordinal)) && File.Exists(path)
+            ? Results.File(path, "application/octet-stream")
             : Results.NotFound();
+    }
 
     static SignedPackagerRelease Sign(object manifest, RSA key)
     {
