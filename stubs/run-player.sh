@@ -6,7 +6,8 @@
 # MisaVex.PlayReadyRenderer.msix and safety-signing-public.pem beside it and runs it under Wine (on
 # $DISPLAY, else under xvfb-run). With --update it also marks the build as an installation and
 # publishes a newer build for the stand-in update feed. A service it started stops when the
-# player exits; one that was already running (bash stubs/start-service.sh --background) is kept.
+# player exits; one that was already running (bash stubs/start-service.sh --background [--rules FILE])
+# is kept, whatever its arguments, except that --update starts it again with the update feed.
 #
 # Wine before 9 (Debian 12 has 8.0) has no RSA key properties in its bcrypt, which .NET needs for
 # every RSA key; there Wine comes from Debian 13 in a root made with debootstrap
@@ -66,7 +67,7 @@ if $update; then
 fi
 
 running=$(cat "$state/service.pid" 2>/dev/null || true)
-bash "$repo/stubs/start-service.sh" --background "${service_args[@]}"
+if $update || [ -z "$running" ] || ! kill -0 "$running" 2>/dev/null; then bash "$repo/stubs/start-service.sh" --background "${service_args[@]}"; fi
 service_pid=$(cat "$state/service.pid")
 mounted=()
 cleanup() {
@@ -98,6 +99,8 @@ export WINEPREFIX="$state/wine-prefix" WINEDEBUG="${WINEDEBUG:--all}"
 if [ ! -d "$WINEPREFIX" ]; then "${run[@]}" "$wine" wineboot -i >/dev/null 2>&1 || true; fi
 # Wine has no Segoe UI, the player's font: DejaVu Sans stands in for it.
 "${run[@]}" "$wine" reg add 'HKCU\Software\Wine\Fonts\Replacements' /v "Segoe UI" /d "DejaVu Sans" /f >/dev/null 2>&1
+# The player must start its own wineserver: one started above, with no display, would keep it.
+"${run[@]}" /usr/lib/wine/wineserver -w
 # Processes the player starts (a staged build, a helper) are waited for before the display and the
 # service go away.
 run+=(bash -c 'cd "$0" && /usr/lib/wine/wine64 MisaVex.UniversalPlayer.exe "$@"; status=$?; /usr/lib/wine/wineserver -w; exit $status' "$state/player" "$@")
