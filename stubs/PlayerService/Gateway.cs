@@ -112,7 +112,7 @@ sealed class Gateway
             session.Released = true;
             Console.WriteLine($"session {session.Id} released");
             return Results.NoContent();
-        }).RequireHost(host);
+        }).RequireHost(host, Website.Host);
 
         app.MapGet("/content/{id}/manifest.mpd", (string id) => website.ById(id) is { Released: false } session
             ? Results.Text(Manifest(session), "application/dash+xml")

@@ -8,6 +8,7 @@
 // dotnet run --project stubs/PlayerService -- --certificate CERT.pem --key KEY.pem --state DIR
 //   [--rules RULES.json] [--player-payload DIR [--player-installed DIR]] [--packager-version 1.3.0]
 //   [--update-key stubs/keys/update-signing-private.pem] [--port 443]
+//   [--installation-key BASE64] (the player's installation public key, SubjectPublicKeyInfo)
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using MisaVex.Stubs.PlayerService;
@@ -27,7 +28,7 @@ builder.WebHost.UseKestrel(kestrel =>
     });
 });
 var app = builder.Build();
-var website = new Website();
+var website = new Website(options.InstallationKey);
 var gateway = new Gateway(website, options.Rules, Path.Combine(options.State, "safety-signing-public.pem"));
 website.Map(app);
 gateway.Map(app);
@@ -36,7 +37,7 @@ await Feeds.MapAsync(app, options);
 Console.WriteLine($"stand-in player service on https://127.0.0.1:{options.Port}; safety signing key: {Path.Combine(options.State, "safety-signing-public.pem")}");
 await app.RunAsync();
 
-sealed record Options(string Certificate, string Key, string State, int Port, string? Rules, string? PlayerPayload, string? PlayerInstalled, string PackagerVersion, string UpdateKey)
+sealed record Options(string Certificate, string Key, string State, int Port, string? Rules, string? PlayerPayload, string? PlayerInstalled, string PackagerVersion, string UpdateKey, string? InstallationKey)
 {
     public static Options Parse(string[] args)
     {
@@ -46,6 +47,6 @@ sealed record Options(string Certificate, string Key, string State, int Port, st
             Path.GetFullPath(Value("--state") ?? "player-service-state"),
             int.Parse(Value("--port") ?? "443", System.Globalization.CultureInfo.InvariantCulture),
             Value("--rules"), Value("--player-payload"), Value("--player-installed"), Value("--packager-version") ?? "1.3.0",
-            Path.GetFullPath(Value("--update-key") ?? "stubs/keys/update-signing-private.pem"));
+            Path.GetFullPath(Value("--update-key") ?? "stubs/keys/update-signing-private.pem"), Value("--installation-key"));
     }
 }
