@@ -90,7 +90,7 @@ namespace MisaVex.ProtectedContent.Core {
             DisabledApps = null,
             ExecutableRules = ExecutableRules?.Where(rule => rule.Enabled).ToArray() is { Length: > 0 } rules ? rules : null,
             VirtualMachine = false,
-            Actions = Action("virtual-machine", VirtualMachine, mode) == "observe"
+            Actions = Action("virtual-machine", VirtualMachine, mode) != "observe"
                 ? Actions
                 : new Dictionary<string, string>(Actions ?? LegacyActions(mode)) { ["virtual-machine"] = "observe" }
         };

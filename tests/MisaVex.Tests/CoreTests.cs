@@ -157,9 +157,12 @@ public class CoreTests
         Assert.False((Rules with { BlockedApps = [.. Enumerable.Range(0, 25).Select(index => $"app{index}.exe")] }).Valid());
         var viewer = (Rules with { DisabledApps = ["old.exe"] }).ForViewer("enforce");
         Assert.Null(viewer.DisabledApps);
-        Assert.Equal("observe", viewer.Actions!["virtual-machine"]);
-        Assert.Equal("enforce", viewer.Actions["remote-desktop"]);
-        Assert.False((Rules with { VirtualMachine = true }).ForViewer("enforce").VirtualMachine);
+        // The viewer keeps the virtual-machine action the rules give, though its flag is cleared.
+        Assert.Equal("off", viewer.Action("virtual-machine", viewer.VirtualMachine, "enforce"));
+        var legacy = (Rules with { VirtualMachine = true }).ForViewer("enforce");
+        Assert.False(legacy.VirtualMachine);
+        Assert.Equal("observe", legacy.Action("virtual-machine", legacy.VirtualMachine, "enforce"));
+        Assert.Equal("enforce", legacy.Actions!["remote-desktop"]);
     }
 
     [Fact]
