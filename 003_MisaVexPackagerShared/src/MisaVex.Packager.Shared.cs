@@ -106,7 +106,7 @@ public static class PackagerLocalState {
         if (Directory.Exists(legacyHistory)) foreach (var historyFile in Directory.EnumerateFiles(legacyHistory, "*.json")) if ((File.GetAttributes(historyFile) & FileAttributes.ReparsePoint) == 0) try {
             var old = JsonSerializer.Deserialize<PackagerJob>(File.ReadAllText(historyFile));
             var oldLogs = Path.Combine(legacyRoot, "Logs") + Path.DirectorySeparatorChar;
-            if (old?.LogPath.StartsWith(oldLogs, StringComparison.OrdinalIgnoreCase) == true) {
+            if (old?.LogPath?.StartsWith(oldLogs, StringComparison.OrdinalIgnoreCase) == true) {
                 var relative = Path.GetRelativePath(Path.Combine(legacyRoot, "Logs"), old.LogPath);
                 // A relative path that climbs out of the legacy Logs folder is left as it was, so
                 // the rewrite never points outside the new Logs tree.
@@ -128,7 +128,7 @@ public static class PackagerLocalState {
         MigrateFrom(legacyRoot, DataDirectory, ConfigurationDirectory);
     }
     /// <summary>Clears configuration without terminating the GUI or job that requested the reset.</summary>
-    public static void ResetConfiguration() { EnsureMaintenanceIsIdle(); Directory.CreateDirectory(DataDirectory); using var migrationLock = OpenMigrationLock(DataDirectory); File.WriteAllText(Path.Combine(DataDirectory, ".legacy-import-disabled"), "Legacy import disabled after explicit configuration removal.\n"); if (OperatingSystem.IsWindows()) PackagerCredentialProfileStore.DeleteAll(); foreach (var path in new[] { Path.Combine(DataDirectory, "Logs"), ConfigurationDirectory }) DeleteOwnedDirectory(path); Migrated.Remove(DataDirectory); }
+    public static void ResetConfiguration() { EnsureMaintenanceIsIdle(); Directory.CreateDirectory(DataDirectory); using var migrationLock = OpenMigrationLock(DataDirectory); File.WriteAllText(Path.Combine(DataDirectory, ".legacy-import-disabled"), "Legacy import disabled after explicit configuration removal.\n"); if (OperatingSystem.IsWindows()) PackagerCredentialProfileStore.DeleteAll(); foreach (var path in new[] { Path.Combine(DataDirectory, "Logs"), ConfigurationDirectory }) DeleteOwnedDirectory(path); lock (MigrationSync) Migrated.Remove(DataDirectory); }
     public static void RemoveUpdateCache() { EnsureMaintenanceIsIdle(); DeleteOwnedDirectory(CacheDirectory); }
 
     /// <summary>Fails closed while any package GUI/CLI process can view job files, packaged output, or updater executables.</summary>

@@ -71,9 +71,9 @@ public sealed partial class PackagerDiagnosticLog
 
     public static string Summary(string value, int limit = 320)
     {
-        // Returns the first non-empty line, cut to limit characters plus an ellipsis; blank or
+        // Returns the first non-blank line, cut to limit characters plus an ellipsis; blank or
         // empty input yields the fixed fallback text.
-        var first = value.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "Packaging failed.";
+        var first = value.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(line => !string.IsNullOrWhiteSpace(line)) ?? "Packaging failed.";
         return first.Length <= limit ? first : first[..limit] + "…";
     }
 

@@ -34,10 +34,12 @@ public class PackagerStateTests
             var job = new PackagerJob(Guid.NewGuid().ToString("N"), "1.2.0", "package", "in", "out", "Succeeded", "done",
                 DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, 1, Path.Combine(legacy, "Logs", "old.log"));
             File.WriteAllText(Path.Combine(legacy, "Logs", "History", job.Id + ".json"), JsonSerializer.Serialize(job));
+            // An older-format row without a log path is left as it is.
+            File.WriteAllText(Path.Combine(legacy, "Logs", "History", Guid.NewGuid().ToString("N") + ".json"), """{"Id":"old","Status":"Succeeded"}""");
             PackagerLocalState.Import(legacy);
             Assert.Equal("old", File.ReadAllText(Path.Combine(root, "Logs", "old.log")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(PackagerLocalState.ConfigurationDirectory, "ui-language.json")));
-            var migrated = new PackagerJobHistory(Path.Combine(root, "Logs", "History")).Read().Single();
+            var migrated = new PackagerJobHistory(Path.Combine(root, "Logs", "History")).Read().Single(row => row.Id == job.Id);
             Assert.Equal(Path.Combine(root, "Logs", "old.log"), migrated.LogPath);
             Assert.True(File.Exists(Path.Combine(legacy, "Logs", "old.log")));
 
