@@ -41,14 +41,14 @@ if [ -n "$root" ] && [ ! -x "$root/usr/lib/wine/wine64" ]; then
   chroot "$root" bash -c 'apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends wine64 wine libwine ca-certificates fonts-dejavu-core fontconfig >/dev/null'
 fi
 
-renderer_version=$(sed -n 's:.*<MisavexRendererVersion>\(.*\)</MisavexRendererVersion>.*:\1:p' "$repo/002_MisaVex/MisaVex.UniversalPlayer.csproj")
-player_version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' "$repo/002_MisaVex/MisaVex.UniversalPlayer.csproj")
+renderer_version=$(sed -n 's:.*<MisavexRendererVersion>\(.*\)</MisavexRendererVersion>.*:\1:p' "$repo/MisaVex/MisaVex.UniversalPlayer.csproj")
+player_version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' "$repo/MisaVex/MisaVex.UniversalPlayer.csproj")
 echo "building the renderer stand-in package $renderer_version…"
 dotnet publish "$repo/stubs/PlayReadyRenderer" -c Release -r "$rid" -nologo -v q -p:RendererVersion="$renderer_version" \
   -p:RendererPackageOutput="$state/renderer" -o "$state/renderer/publish" >/dev/null
 echo "publishing the player $player_version for $rid…"
 rm -rf "$state/player"
-dotnet publish "$repo/002_MisaVex" -c Release -r "$rid" --self-contained -nologo -v q -p:WindowsStandIns=true -o "$state/player" >/dev/null
+dotnet publish "$repo/MisaVex" -c Release -r "$rid" --self-contained -nologo -v q -p:WindowsStandIns=true -o "$state/player" >/dev/null
 cp "$state/renderer/MisaVex.PlayReadyRenderer.msix" "$state/player/"
 
 service_args=()
@@ -59,7 +59,7 @@ if $update; then
   next_version="${player_version%.*}.$(( ${player_version##*.} + 1 ))"
   echo "publishing the newer player $next_version for the update feed…"
   rm -rf "$state/player-next"
-  dotnet publish "$repo/002_MisaVex" -c Release -r "$rid" --self-contained -nologo -v q -p:WindowsStandIns=true -p:Version="$next_version" \
+  dotnet publish "$repo/MisaVex" -c Release -r "$rid" --self-contained -nologo -v q -p:WindowsStandIns=true -p:Version="$next_version" \
     -o "$state/player-next" >/dev/null
   cp "$state/renderer/MisaVex.PlayReadyRenderer.msix" "$state/player-next/"
   printf '{"installedAt":"%s"}\n' "$(date -u +%FT%TZ)" > "$state/player/windows-player-install.json"
