@@ -72,8 +72,7 @@ public static class PackagerLocalState {
     internal static void MigrateFrom(string legacyRoot, string stateRoot, string configRoot) {
         legacyRoot = Path.GetFullPath(legacyRoot); stateRoot = Path.GetFullPath(stateRoot);
         if (string.Equals(legacyRoot, stateRoot, StringComparison.OrdinalIgnoreCase)) return;
-        foreach (var pair in new[] { (Path.Combine(legacyRoot, "Logs"), Path.Combine(stateRoot, "Logs")), (Path.Combine(legacyRoot, "preferences"), configRoot) }) {
-            var source = pair.Item1; var destination = pair.Item2;
+        foreach (var (source, destination) in new[] { (Path.Combine(legacyRoot, "Logs"), Path.Combine(stateRoot, "Logs")), (Path.Combine(legacyRoot, "preferences"), configRoot) }) {
             if (!Directory.Exists(source) || (File.GetAttributes(source) & FileAttributes.ReparsePoint) != 0) continue;
             // A destination inside the source would be enumerated while it is being filled, so
             // each copied file would turn up again as a new source.

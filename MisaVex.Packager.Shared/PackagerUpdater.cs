@@ -28,14 +28,14 @@ public static partial class PackagerUpdater
     public static Process Start(string directory, bool desktop, string[] args)
     {
         var executable = Path.Combine(directory, desktop ? "MISAVEX-6.0-Desktop-Packager.exe" : OperatingSystem.IsWindows() ? "misavex-packager-cli.exe" : "misavex-packager");
-        var arguments = new ProcessStartInfo(executable) { UseShellExecute = false, WorkingDirectory = Environment.CurrentDirectory };
+        var start = new ProcessStartInfo(executable) { UseShellExecute = false, WorkingDirectory = Environment.CurrentDirectory };
         for (var index = 0; index < args.Length; index++)
         {
-            arguments.ArgumentList.Add(args[index]);
-            var toolName = args[index].Replace('_', '-');
+            start.ArgumentList.Add(args[index]);
+            var option = args[index].Replace('_', '-');
             // The pattern alternatives bind before &&, so any of these flags followed by a value
             // has that value examined as a tool path.
-            if (toolName is "--ffmpeg" or "--ffprobe" or "--packager" or "--shaka" && index + 1 < args.Length)
+            if (option is "--ffmpeg" or "--ffprobe" or "--packager" or "--shaka" && index + 1 < args.Length)
             {
                 var candidate = args[++index];
                 var fullCandidate = Path.GetFullPath(candidate);
@@ -44,13 +44,13 @@ public static partial class PackagerUpdater
                 // file name in the selected version directory, but only when that file exists
                 // there. Any other path is passed through unchanged.
                 if (Path.GetDirectoryName(fullCandidate) == PackagerLocalState.InstallRoot.TrimEnd(Path.DirectorySeparatorChar) && File.Exists(candidateInUpdate)) candidate = candidateInUpdate;
-                arguments.ArgumentList.Add(candidate);
+                start.ArgumentList.Add(candidate);
             }
         }
-        arguments.Environment["MISAVEX_PACKAGER_BINARY_ROOT"] = PackagerLocalState.InstallRoot;
-        arguments.Environment["MISAVEX_PACKAGER_INSTALL_ROOT"] = PackagerLocalState.DataDirectory;
-        arguments.Environment[BypassVariable] = "1";
-        return Process.Start(arguments) ?? throw new IOException("Could not start the selected Packager version.");
+        start.Environment["MISAVEX_PACKAGER_BINARY_ROOT"] = PackagerLocalState.InstallRoot;
+        start.Environment["MISAVEX_PACKAGER_INSTALL_ROOT"] = PackagerLocalState.DataDirectory;
+        start.Environment[BypassVariable] = "1";
+        return Process.Start(start) ?? throw new IOException("Could not start the selected Packager version.");
     }
 
     /// <summary>

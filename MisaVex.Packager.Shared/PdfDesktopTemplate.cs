@@ -8,9 +8,8 @@ public static class PdfDesktopTemplate
     /// </summary>
     public static string Build(string server, string profile, string application, bool publish, string? storage = null)
     {
-        var newline = Environment.NewLine;
         // The storage option is appended as a final line only when it is not blank.
-        return string.Join(newline, [
+        return string.Join(Environment.NewLine, [
             "package",
             "--content-kind pdf",
             $"--server \"{server}\"",

@@ -17,12 +17,12 @@ public static class ContentLicenses
     /// licences compare against this exact form.
     /// </summary>
     public static string DeviceFingerprint(string publicKeyPem){using var k=ReadDeviceKey(publicKeyPem);return Convert.ToHexString(SHA256.HashData(k.ExportSubjectPublicKeyInfo())).ToLowerInvariant();}
-    public static System.Security.Cryptography.RSA ReadDeviceKey(string pem)
+    public static RSA ReadDeviceKey(string pem)
     {
         // Rejects empty, oversized or non-SPKI PEM before any parsing, so only a "PUBLIC KEY"
         // block reaches the import.
         if(string.IsNullOrEmpty(pem)||pem.Length>4096||!pem.StartsWith("-----BEGIN PUBLIC KEY-----",StringComparison.Ordinal))throw new CryptographicException("A public device key is required.");
-        var key=System.Security.Cryptography.RSA.Create();
+        var key=RSA.Create();
         // Only RSA keys of 2048 to 4096 bits are accepted; the key is disposed if import or the
         // size check fails.
         try{key.ImportFromPem(pem);if(key.KeySize is < 2048 or > 4096)throw new CryptographicException("Unsupported device key.");return key;}

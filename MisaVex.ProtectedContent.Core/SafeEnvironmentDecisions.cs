@@ -163,7 +163,7 @@ public static class StaticWebBundle {
   }
 
   public static WebBundleManifest ReadManifest(ReadOnlySpan<byte> contents) {
-    if (contents.Length < HeaderBytes || contents.Length > 128 << 20 ||
+    if (contents.Length < HeaderBytes || contents.Length > PdfPackage.MaximumBytes ||
         !contents[..5].SequenceEqual("DRXW1"u8))
       throw new InvalidDataException("Invalid web bundle.");
     int manifestStart = BinaryPrimitives.ReadInt32LittleEndian(contents.Slice(5, 4));

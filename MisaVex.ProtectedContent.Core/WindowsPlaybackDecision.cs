@@ -46,8 +46,8 @@ public static class WindowsPlaybackDecision
         // Any per-risk action map, executable rule or virtual-machine rule switches to the graded
         // path below; otherwise the older first-match evaluation in Reason decides, and the
         // outcome only distinguishes allowed from blocked or would-block.
-        var link = rules.Actions is not null;
-        if (!link && !rules.HasExecutableRules && !rules.VirtualMachine)
+        var hasActions = rules.Actions is not null;
+        if (!hasActions && !rules.HasExecutableRules && !rules.VirtualMachine)
         {
             var legacy = Reason(evidence, rules);
             return new WindowsPlaybackDecisionResult(
@@ -256,8 +256,8 @@ public static class WindowsPlaybackDecision
             && signals.MatchedExecutableIndex is >= 0
             && executable is not null
             && signals.MatchedExecutableIndex < executable.Length
-            && executable[signals.MatchedExecutableIndex!.Value].Enabled
-                ? executable[signals.MatchedExecutableIndex!.Value]
+            && executable[signals.MatchedExecutableIndex.Value].Enabled
+                ? executable[signals.MatchedExecutableIndex.Value]
                 : null;
     }
 
