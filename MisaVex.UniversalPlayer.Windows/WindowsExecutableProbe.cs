@@ -4,17 +4,17 @@ using System.Diagnostics;
 using System.Reflection.PortableExecutable;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using Win32 = Microsoft.Win32.SafeHandles;
+using Microsoft.Win32.SafeHandles;
 
 namespace MisaVex.UniversalPlayer.Windows;
 
 static class WindowsExecutableProbe
 {
 	[DllImport("kernel32.dll", SetLastError = true)]
-	static extern Win32.SafeProcessHandle OpenProcess(uint access, bool inheritHandle, int processId);
+	static extern SafeProcessHandle OpenProcess(uint access, bool inheritHandle, int processId);
 
 	[DllImport("kernel32.dll", EntryPoint = "QueryFullProcessImageNameW", SetLastError = true)]
-	static extern unsafe bool QueryFullProcessImageName(Win32.SafeProcessHandle process, uint flags, char* path, ref int size);
+	static extern unsafe bool QueryFullProcessImageName(SafeProcessHandle process, uint flags, char* path, ref int size);
 
 	internal static int? Match(WindowsExecutableRule[] rules)
 	{
@@ -135,7 +135,7 @@ static class WindowsExecutableProbe
 		return Query(process, large, ref length) ? new(large, 0, length) : null;
 	}
 
-	static unsafe bool Query(Win32.SafeProcessHandle process, Span<char> buffer, ref int length)
+	static unsafe bool Query(SafeProcessHandle process, Span<char> buffer, ref int length)
 	{
 		fixed (char* value = &buffer.GetPinnableReference()) return QueryFullProcessImageName(process, 0, value, ref length);
 	}

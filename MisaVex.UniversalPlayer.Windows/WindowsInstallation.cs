@@ -10,7 +10,7 @@ public static class WindowsInstallation
 	/// Changing this name makes a new key, so the installation gets a new public key and device id.
 	/// </summary>
 	const string KeyName = "MISAVEX Universal Player installation v1";
-	static readonly System.Lazy<Guid> ReportInstallation = new(ReadReportInstallation);
+	static readonly Lazy<Guid> ReportInstallation = new(ReadReportInstallation);
 	internal static Guid ReportId => ReportInstallation.Value;
 
 	static Guid ReadReportInstallation()

@@ -18,31 +18,31 @@ internal static class WindowsPlaybackProbe
         (string? manufacturer, string? model, bool? vmware) = Machine.Value;
         DisplayPath[]? paths = ActivePaths();
         string? primary = Screen.PrimaryScreen?.DeviceName.TrimEnd('\0');
-        string? multi = null;
+        string? hdmiMode = null;
         if (paths != null)
         {
-            DisplayPath[] active = paths.Where(path => OutputTechnology(path) == 5).ToArray();
+            DisplayPath[] hdmiPaths = paths.Where(path => OutputTechnology(path) == 5).ToArray();
             // Two paths sharing one adapter and source id mean one image is driven to several
             // targets. Any HDMI path in such a pair makes the layout "duplicated", which outranks
             // extended.
-            multi = active.Length == 0 ? "none" : active.Any(path => paths.Count(other => other.SourceAdapter == path.SourceAdapter && other.SourceId == path.SourceId) > 1) ? "duplicated" : paths.Length == 1 ? "primary" : null;
-            if (multi == null)
+            hdmiMode = hdmiPaths.Length == 0 ? "none" : hdmiPaths.Any(path => paths.Count(other => other.SourceAdapter == path.SourceAdapter && other.SourceId == path.SourceId) > 1) ? "duplicated" : paths.Length == 1 ? "primary" : null;
+            if (hdmiMode == null)
             {
                 // With several HDMI paths and no duplication, a single non-primary source marks
                 // the layout extended. All-primary gives "primary", and any undecided result
-                // leaves multi null.
-                bool?[] ordinary = active.Select(path => IsPrimarySource(path, primary)).ToArray();
-                if (ordinary.Contains(false))
+                // leaves hdmiMode null.
+                bool?[] hdmiPrimary = hdmiPaths.Select(path => IsPrimarySource(path, primary)).ToArray();
+                if (hdmiPrimary.Contains(false))
                 {
-                    multi = "extended";
+                    hdmiMode = "extended";
                 }
-                else if (ordinary.All(value => value == true))
+                else if (hdmiPrimary.All(value => value == true))
                 {
-                    multi = "primary";
+                    hdmiMode = "primary";
                 }
             }
         }
-        return new(manufacturer, model, Environment.OSVersion.Version.ToString(), Assembly.GetEntryAssembly()?.GetName().Version?.ToString(), vmware, paths?.Length, multi, installation, presented);
+        return new(manufacturer, model, Environment.OSVersion.Version.ToString(), Assembly.GetEntryAssembly()?.GetName().Version?.ToString(), vmware, paths?.Length, hdmiMode, installation, presented);
     }
 
     private static (string? Manufacturer, string? Model, bool? Vmware) ReadMachine()
@@ -75,28 +75,25 @@ internal static class WindowsPlaybackProbe
         int? blocked = rules.BlockedApps.Length == 0 || !Check("blocked-app", true) ? -1 : MatchApps(rules.BlockedApps);
         int? executable = rules.HasExecutableRules && Check("blocked-app", true) ? WindowsExecutableProbe.Match(rules.ExecutableRules) : -1;
         (bool? vm, string? guest) = Check("virtual-machine", rules.VirtualMachine) ? Guest() : (null, null);
-        bool? hdmi = null;
+        bool? secondaryHdmi = null;
         if (Check("secondary-hdmi-output", false) && paths != null && outputs != null)
         {
             string? primary = Screen.PrimaryScreen?.DeviceName.TrimEnd('\0');
-            hdmi = WindowsDisplayTopology.HasSecondaryHdmi(paths.Select((path, index) =>
+            secondaryHdmi = WindowsDisplayTopology.HasSecondaryHdmi(paths.Select((path, index) =>
             {
-                long source = path.SourceAdapter;
-                uint id = path.SourceId;
-                uint technology = outputs[index];
                 // Primary status is only resolved for HDMI paths when more than one path exists. A
                 // lone display cannot be a secondary HDMI output.
                 bool? isPrimary = outputs[index] != 5 || paths.Length <= 1 ? null : IsPrimarySource(path, primary);
-                return new WindowsDisplayTarget(source, id, technology, isPrimary);
+                return new WindowsDisplayTarget(path.SourceAdapter, path.SourceId, outputs[index], isPrimary);
             }).ToArray());
         }
         bool? wireless = outputs == null ? null : outputs.Contains(15u);
         bool? indirect = outputs == null ? null : outputs.Contains(17u);
         // The kind is named only when exactly one of wireless or indirect outputs is present. Both
         // or neither leaves it null.
-        string? wirelessKind = wireless == true && indirect == false ? "wireless" : wireless == false && indirect == true ? "virtual" : null;
-        bool? virtualOutput = outputs == null ? null : outputs.Contains(5u);
-        return new WindowsPlaybackSignals(paths?.Length, outputs == null ? null : outputs.Any(technology => technology is 15 or 17), paths == null ? null : paths.GroupBy(path => (path.SourceAdapter, path.SourceId)).Any(group => group.Count() > 1), vm, blocked == null ? null : blocked >= 0, wirelessKind, blocked is >= 0 ? blocked : null, rules.RequireAdministrator ? IsElevated() : null, wireless, indirect, virtualOutput, 2, executable, guest, hdmi);
+        string? displayKind = wireless == true && indirect == false ? "wireless" : wireless == false && indirect == true ? "virtual" : null;
+        bool? hdmi = outputs == null ? null : outputs.Contains(5u);
+        return new WindowsPlaybackSignals(paths?.Length, outputs == null ? null : outputs.Any(technology => technology is 15 or 17), paths == null ? null : paths.GroupBy(path => (path.SourceAdapter, path.SourceId)).Any(group => group.Count() > 1), vm, blocked == null ? null : blocked >= 0, displayKind, blocked is >= 0 ? blocked : null, rules.RequireAdministrator ? IsElevated() : null, wireless, indirect, hdmi, WindowsPlaybackRules.CurrentRulesVersion, executable, guest, secondaryHdmi);
     }
 
     /// <summary>

@@ -1,31 +1,17 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Diagnostics.Metrics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Http.Headers;
-using System.Net.Security;
-using System.Reflection;
-using System.Runtime;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Security.Authentication;
 using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using WindowsTimer = System.Windows.Forms.Timer;
-using System.Diagnostics.CodeAnalysis;
-using System.Xml.Serialization;
 using MisaVex.ProtectedContent.Core;
 
 namespace MisaVex.UniversalPlayer.Windows;
@@ -251,7 +237,7 @@ internal sealed class WindowsSafetySession : IDisposable
     {
         var publicKey = Convert.ToBase64String(device.ExportSubjectPublicKeyInfo());
         using var response = await Post("policy",
-            new PlaybackSafetyBootstrap(publicKey, 2, true), ct);
+            new PlaybackSafetyBootstrap(publicKey, WindowsPlaybackRules.CurrentRulesVersion, true), ct);
         if (configuration.AllowUnconfiguredSafetyPolicy && policy is null
             && response.StatusCode == HttpStatusCode.NotFound)
         {
@@ -307,7 +293,7 @@ internal sealed class WindowsSafetySession : IDisposable
             // The local check is repeated here so a blocked condition that appeared since the last
             // refresh stops the license request.
             if (!Authorized || CheckLocalOutcome() == "blocked")
-                throw new System.UnauthorizedAccessException(
+                throw new UnauthorizedAccessException(
                     "Safe Environment blocked the license request.");
             authorization = permit;
             proof = authorization is null ? null : PlaybackSafetyProtocol
@@ -322,7 +308,7 @@ internal sealed class WindowsSafetySession : IDisposable
         { Content = new ByteArrayContent(challenge) };
         request.Headers.Authorization = new AuthenticationHeaderValue(
             "Bearer", configuration.DrmLicenseToken);
-        request.Headers.TryAddWithoutValidation("X-MISAVEX-Playback-Report",
+        request.Headers.TryAddWithoutValidation(WindowsPlaybackFailure.ReceiptHeader,
             WindowsInstallation.ReportId.ToString("N"));
         if (authorization is not null)
             request.Headers.TryAddWithoutValidation(
@@ -344,7 +330,7 @@ internal sealed class WindowsSafetySession : IDisposable
         response.EnsureSuccessStatusCode();
         // Only the first receipt header of 1 to 120 characters is kept; it is later consumed by
         // the output-protection report.
-        if (response.Headers.TryGetValues("X-MISAVEX-Playback-Report", out var receipts)
+        if (response.Headers.TryGetValues(WindowsPlaybackFailure.ReceiptHeader, out var receipts)
             && receipts.FirstOrDefault() is { Length: > 0 and <= 120 } receipt)
             Volatile.Write(ref playbackReceipt, receipt);
         return await response.Content.ReadAsByteArrayAsync(ct);
@@ -360,11 +346,11 @@ internal sealed class WindowsSafetySession : IDisposable
         {
             // The report is best effort, capped at 3 seconds, and network, timeout and Win32
             // errors are swallowed so it never breaks the caller.
-            using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
             using var response = await Post("output-protection",
-                new WindowsPlaybackFailure(receipt, unchecked((int)0xC0262500),
+                new WindowsPlaybackFailure(receipt, WindowsPlaybackFailure.OutputProtectionNotSupported,
                     WindowsPlaybackProbe.Report(false)),
-                deadline.Token);
+                timeout.Token);
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or Win32Exception)
         {
