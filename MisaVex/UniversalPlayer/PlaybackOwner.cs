@@ -14,10 +14,9 @@ internal sealed class PlaybackOwner : IDisposable
 
     private PlaybackOwner() {
         using var identity = WindowsIdentity.GetCurrent();
-        var suffix = identity.User!.Value;
         // Local\ keeps the names within the session, and the SID suffix gives each user their own
         // pair.
-        var name = @"Local\Calvefen.MisaVex.Player.Playback." + suffix;
+        var name = @"Local\Calvefen.MisaVex.Player.Playback." + identity.User!.Value;
         owner = new(false, name);
         replace = new(false, EventResetMode.AutoReset, name + ".Replace");
     }

@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Reflection;
-using Windows.ApplicationModel;
 using Windows.Management.Deployment;
-using MisaVex.Packager.Shared;
 using MisaVex.UniversalPlayer.Windows;
 using MisaVex.WindowsUpdates;
 
@@ -21,7 +19,7 @@ internal static class PlayerUpdates
     /// </summary>
     internal static readonly Version CurrentRenderer =
         Version.Parse(typeof(PlayerUpdates).Assembly.GetCustomAttributes<
-            System.Reflection.AssemblyMetadataAttribute>()
+            AssemblyMetadataAttribute>()
             .Single(attribute => attribute.Key == "MisavexRendererVersion")
             .Value!);
 
@@ -92,9 +90,9 @@ internal static class PlayerUpdates
                 .Select(package => package.Id)
                 .Where(id => id.FamilyName ==
                     WindowsUniversalPlayer.RendererPackageFamily)
-                .Select(id => new Version((int)id.Version.Major,
-                    (int)id.Version.Minor, (int)id.Version.Build,
-                    (int)id.Version.Revision))
+                .Select(id => new Version(id.Version.Major,
+                    id.Version.Minor, id.Version.Build,
+                    id.Version.Revision))
                 .Max();
         }
         catch (Exception error) when (
@@ -105,7 +103,7 @@ internal static class PlayerUpdates
         }
     }
 
-    internal static readonly MisaVex.WindowsUpdates.WindowsAppUpdates Channel =
+    internal static readonly WindowsAppUpdates Channel =
         new("https://developer.vendor.example/downloads/windows-player/updates/win-x64.json",
             "misavex-windows-player",
             "MisaVex.UniversalPlayer.exe",

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
+using MisaVex.ProtectedContent.Core;
 using MisaVex.UniversalPlayer.Windows;
 using MisaVex.WindowsDiagnostics;
 
@@ -29,8 +30,8 @@ sealed class PlayerWindow : Form
     WindowsUniversalPlayer? engine;
     Uri? releaseUrl;
     string? releaseToken;
-    Uri publisher = Endpoint;
-    static readonly Uri Endpoint = new("https://developer.player-service.example/php-moviestudio-app-demo/api/misavex/native-redeem");
+    Uri publisher = MovieStudio;
+    static readonly Uri MovieStudio = new("https://developer.player-service.example/php-moviestudio-app-demo/api/misavex/native-redeem");
     static readonly Uri PhpSample = new("https://developer.player-service.example/php-sample/api/misavex/windows-launch");
     static readonly Uri PhpPilot = new("https://developer.player-service.example/php-sample/api/misavex/native-pilot/redeem");
     bool closed;
@@ -125,7 +126,7 @@ sealed class PlayerWindow : Form
             {
                 // An HTTP failure is reported by its status code, for example 403. Any other
                 // failure is reported by its HResult.
-                var code = error is HttpRequestException { StatusCode: { } ct } ? (int)ct : error.HResult;
+                var code = error is HttpRequestException { StatusCode: { } statusCode } ? (int)statusCode : error.HResult;
                 diagnostics?.Update("error", errorClass: "playback-open", errorCode: code);
                 await EndSession();
                 switch (error)
@@ -323,7 +324,7 @@ sealed class PlayerWindow : Form
                 if (engine != active) return;
                 ReportPlayback(stopped: true);
                 var failure = active.LastFailure;
-                if (failure is { Item1: "renderer-crash" } crash && crash.Item2 is { } crashCode)
+                if (failure is { Kind: "renderer-crash", Code: { } crashCode })
                     diagnostics?.RecordRendererCrash(crashCode);
                 var safetyBlocked = active.SafetyDecision == "blocked";
                 var safetyUnauthorized = safetyBlocked || active.SafetyStatus == "Blocked or revoked";
@@ -333,16 +334,16 @@ sealed class PlayerWindow : Form
                 if (lastStatus is "Playback ended" or "PlayReady renderer closed") Close();
                 else
                 {
-                    if (failure is { Item1: "renderer-error", Item2: { } renderer } &&
-                        RendererFailureMessage(renderer, active.LicenseResponseReceived) is { } rendererMessage)
+                    if (failure is { Kind: "renderer-error", Code: { } rendererCode } &&
+                        RendererFailureMessage(rendererCode, active.LicenseResponseReceived) is { } rendererMessage)
                     {
-                        ShowRecovery(rendererMessage, renderer, false);
+                        ShowRecovery(rendererMessage, rendererCode, false);
                         return;
                     }
                     // Safety and authorization outcomes are checked before the failure kind, so a
                     // blocked device gets the policy message even when the renderer also reported
                     // a failure.
-                    var message = failure?.Item1 switch
+                    var message = failure?.Kind switch
                     {
                         _ when safetyBlocked => SafePolicyMessage(active.SafetyReason),
                         _ when safetyUnauthorized => "The Safe Environment policy did not authorize this device. Contact the website for access.",
@@ -355,11 +356,11 @@ sealed class PlayerWindow : Form
                         "renderer-error" => "The Windows PlayReady renderer could not play this video.",
                         _ => "The playback session stopped."
                     };
-                    var errorCode = failure?.Item2;
+                    var errorCode = failure?.Code;
                     // A retry link is not offered when the device itself is refused or the
                     // renderer cannot start, because reopening the link would fail the same way.
                     var retryLink = !safetyUnauthorized &&
-                        failure?.Item1 is not ("renderer-setup" or "renderer-unavailable");
+                        failure?.Kind is not ("renderer-setup" or "renderer-unavailable");
                     ShowRecovery(message, errorCode, retryLink);
                 }
             });
@@ -396,8 +397,8 @@ sealed class PlayerWindow : Form
         diagnostics.Update(state,
             active.Observations?.VirtualMachineFamily,
             active.SafetyDecision,
-            fault?.Item1,
-            fault?.Item2);
+            fault?.Kind,
+            fault?.Code);
     }
 
     Uri CustomerEndpoint(string value)
@@ -490,7 +491,7 @@ sealed class PlayerWindow : Form
         ProtectedPlaybackUnauthorized when licenseResponseReceived => "The license service responded. Windows could not authorize protected playback for this video. Reopen the video from the website. If the error returns, send the title and error code to support.",
         ProtectedPlaybackUnauthorized => "Windows could not authorize protected playback for this video. Reopen the video from the website. If the error returns, send the title and error code to support.",
         HdcpTypeOneUnavailable => "This video requires HDCP Type 1. Use a directly connected display and an adapter or cable that support HDCP Type 1.",
-        HdcpUnavailable or HardwareOutputProtectionUnavailable or unchecked((int)0xC0262500) => "Windows could not enable the output protection required for this video. Use a directly connected compatible display and driver.",
+        HdcpUnavailable or HardwareOutputProtectionUnavailable or WindowsPlaybackFailure.OutputProtectionNotSupported => "Windows could not enable the output protection required for this video. Use a directly connected compatible display and driver.",
         _ => null
     };
 

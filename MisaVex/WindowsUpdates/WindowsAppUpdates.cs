@@ -1,10 +1,7 @@
-using System.Buffers;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -488,7 +485,7 @@ internal sealed partial class WindowsAppUpdates(
             {
                 try
                 {
-                    var achievement = new
+                    var summary = new
                     {
                         previous = DisplayVersion,
                         version = release.Version,
@@ -497,7 +494,7 @@ internal sealed partial class WindowsAppUpdates(
                     };
                     await File.WriteAllTextAsync(
                             next,
-                            JsonSerializer.Serialize(achievement),
+                            JsonSerializer.Serialize(summary),
                             token
                         )
                         .ConfigureAwait(false);
@@ -505,7 +502,7 @@ internal sealed partial class WindowsAppUpdates(
                 }
                 catch (Exception error) when (Recoverable(error))
                 {
-                    // The verified release remains staged; its achievement is optional.
+                    // The verified release remains staged; its summary is optional.
                 }
             }
         }
@@ -631,16 +628,16 @@ internal sealed partial class WindowsAppUpdates(
         try
         {
             await using (
-                var evidence = File.OpenRead(ReusableFile(source, "SHA256SUMS.txt"))
+                var installedInventory = File.OpenRead(ReusableFile(source, "SHA256SUMS.txt"))
             )
             {
                 // The running installation's SHA256SUMS.txt must hash to the delta's expected
                 // source inventory, so unchanged files are copied only from a matching build; the
                 // file is capped at 1 MiB.
                 if (
-                    evidence.Length > 1_048_576
+                    installedInventory.Length > 1_048_576
                     || Convert.ToHexStringLower(
-                        await SHA256.HashDataAsync(evidence, token).ConfigureAwait(false)
+                        await SHA256.HashDataAsync(installedInventory, token).ConfigureAwait(false)
                     ) != delta.FromInventorySha256
                 )
                     return null;
@@ -672,8 +669,7 @@ internal sealed partial class WindowsAppUpdates(
                 var destination = PackagerUpdater.SafeArchivePath(temporary, relative);
                 if (File.Exists(destination))
                     continue;
-                var parent = Path.GetDirectoryName(destination);
-                Directory.CreateDirectory(parent);
+                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                 await using var input = File.OpenRead(
                     ReusableFile(source, relative)
                 );
@@ -735,7 +731,7 @@ internal sealed partial class WindowsAppUpdates(
                 "The Windows app update directory is a reparse point."
             );
         var actual = new HashSet<string>(StringComparer.Ordinal);
-        static void all(string parent, string directory, HashSet<string> paths)
+        static void CollectFiles(string parent, string directory, HashSet<string> paths)
         {
             foreach (var entry in Directory.EnumerateFileSystemEntries(parent))
             {
@@ -744,12 +740,12 @@ internal sealed partial class WindowsAppUpdates(
                         "Windows app update inventory contains a reparse point."
                     );
                 if (Directory.Exists(entry))
-                    all(entry, directory, paths);
+                    CollectFiles(entry, directory, paths);
                 else
                     paths.Add(Path.GetRelativePath(directory, entry).Replace('\\', '/'));
             }
         }
-        all(directory, directory, actual);
+        CollectFiles(directory, directory, actual);
         var expected = await PackagerUpdater.VerifyInventoryAsync(
                 directory,
                 release.InventorySha256,
