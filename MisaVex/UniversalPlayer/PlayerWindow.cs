@@ -453,8 +453,7 @@ sealed class PlayerWindow : Form
                     ct);
             }
             else if (action == "deactivate") active.ClearWatermark(attemptVersion);
-            var safetyStatus = root.TryGetProperty("safetyStatus", out var safety) ? safety.GetString() : null;
-            active.UpdateSafetyStatus(safetyStatus);
+            active.UpdateSafetyStatus(root.TryGetProperty("safetyStatus", out var safety) ? safety.GetString() : null);
             // The wait uses the lifetime token, so closing the window ends the loop at once.
             await Task.Delay(remaining, ct);
         }
